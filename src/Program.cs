@@ -179,10 +179,7 @@ namespace EvmeRo
             // Only the exact "pantalla" string toggles. Any other message, or one that is not a
             // string, does nothing.
             core.WebMessageReceived += (s, e) => { if (e.TryGetWebMessageAsString() == "pantalla") PantallaCompleta(!_completa); };
-            // Keeps full screen on while the user toggle is set, so a page leaving its own
-            // full-screen element does not undo F11 or Alt+Enter. Only the key toggle or
-            // "pantalla" message can turn it off then.
-            core.ContainsFullScreenElementChanged += (s, e) => PantallaCompleta(core.ContainsFullScreenElement || _completa);
+            core.ContainsFullScreenElementChanged += (s, e) => PantallaCompleta(core.ContainsFullScreenElement);
 
             core.NavigationStarting += (s, e) => {
                 if (!Propio(e.Uri)) { e.Cancel = true; Abrir(e.Uri); }
