@@ -22,7 +22,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            CoreWebView2 = new CoreWebView2(this, environment);
+            CoreWebView2 = new CoreWebView2(this);
             return Task.CompletedTask;
         }
 
@@ -114,11 +114,11 @@ namespace Microsoft.Web.WebView2.Core
         readonly SynchronizationContext _ui = SynchronizationContext.Current;
         readonly List<string> _scripts = new List<string>();
 
-        internal CoreWebView2(Control view, CoreWebView2Environment environment) { _view = view; Environment = environment; }
+        internal CoreWebView2(Control view) { _view = view; }
 
-        public CoreWebView2Environment Environment { get; private set; }
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public bool ContainsFullScreenElement { get; private set; }
+        public string Source { get; private set; }
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         public event EventHandler<object> ContainsFullScreenElementChanged;
@@ -164,7 +164,7 @@ namespace Microsoft.Web.WebView2.Core
                     catch (Exception ex) { done.WebErrorStatus = Status(ex as WebException); }
                 _ui.Post(_ =>
                 {
-                    if (html != null) _view.Text = VisibleText(html);
+                    if (html != null) { Source = uri; _view.Text = VisibleText(html); }
                     _view.Invalidate();
                     NavigationCompleted?.Invoke(this, done);
                 }, null);
