@@ -114,6 +114,7 @@ namespace EvmeRo.Tests
                 Assert.EndsWith(" EvmeRoPC/1.0", peticion.UserAgent);
                 Assert.Contains("SetThreadExecutionState(0x80000003)", errores);
                 Assert.True(File.Exists(Path.Combine(data, "EvmeRo", "bin", "WebView2Loader.dll")));
+                Assert.True(Directory.Exists(Path.Combine(data, "EvmeRo", "WebView2-PC")));
             }
         }
 
@@ -181,6 +182,9 @@ namespace EvmeRo.Tests
         {
             var v = Open(NewFolder(), "--url", "http://127.0.0.1:" + FreePort() + "/");
             var core = Core(v);
+            var a = core.Settings;
+            Assert.Equal(new bool[7], new[] { a.AreDefaultContextMenusEnabled, a.IsZoomControlEnabled, a.IsPinchZoomEnabled,
+                a.IsSwipeNavigationEnabled, a.IsStatusBarEnabled, a.AreDevToolsEnabled, a.AreBrowserAcceleratorKeysEnabled });
             var dentro = new[] { "https://evmero.com/a", "https://play.evmero.com/", "http://localhost:8000/", "http://127.0.0.1/", "data:text/html,x" };
             var fuera = new[] { "https://xevmero.com/", "mailto:someone@evmero.com" };
             var canceladas = On(() =>

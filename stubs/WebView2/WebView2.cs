@@ -1,4 +1,4 @@
-// Stand-in for Microsoft Edge WebView2, which these machines lack: only the members EvmeRo calls. It
+// Stand-in for Microsoft Edge WebView2, which these machines lack: the members EvmeRo calls, and Source. It
 // fetches pages over HTTP and paints their visible text; it runs no JavaScript, so the public Page*
 // calls play what a page's script does in a real WebView2.
 using System;
