@@ -164,8 +164,7 @@ namespace Microsoft.Web.WebView2.Core
                     catch (Exception ex) { done.WebErrorStatus = Status(ex as WebException); }
                 _ui.Post(_ =>
                 {
-                    if (html != null) { Source = uri; _view.Text = VisibleText(html); }
-                    _view.Invalidate();
+                    if (html != null) { Source = uri; _view.Text = VisibleText(html); _view.Invalidate(); }
                     NavigationCompleted?.Invoke(this, done);
                 }, null);
             });
