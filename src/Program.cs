@@ -73,6 +73,7 @@ namespace EvmeRo
         readonly string _url = URL_JUEGO;
         readonly WebView2 _web;
         bool _completa;
+        bool _porPagina;
         Rectangle _ventanaNormal = new Rectangle(0, 0, 1280, 800);
         FormWindowState _estadoNormal;
 
@@ -179,7 +180,15 @@ namespace EvmeRo
             // Only the exact "pantalla" string toggles. Any other message, or one that is not a
             // string, does nothing.
             core.WebMessageReceived += (s, e) => { if (e.TryGetWebMessageAsString() == "pantalla") PantallaCompleta(!_completa); };
-            core.ContainsFullScreenElementChanged += (s, e) => PantallaCompleta(core.ContainsFullScreenElement);
+            // Full screen that a page's own element turned on ends when the element leaves. A page
+            // leaving its element does not undo F11 or Alt+Enter: only the key toggle or
+            // "pantalla" message can turn it off then.
+            core.ContainsFullScreenElementChanged += (s, e) => {
+                bool si = core.ContainsFullScreenElement;
+                if (si ? _completa : !_porPagina) return;
+                _porPagina = si;
+                PantallaCompleta(si);
+            };
 
             core.NavigationStarting += (s, e) => {
                 if (!Propio(e.Uri)) { e.Cancel = true; Abrir(e.Uri); }

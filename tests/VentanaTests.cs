@@ -171,6 +171,10 @@ namespace EvmeRo.Tests
             Assert.Equal(completa, estado());
             Do(() => core.PageSetFullScreenElement(false));
             Assert.Equal(ventana, estado());
+            Do(() => core.PagePostMessage("pantalla"));
+            Do(() => core.PageSetFullScreenElement(true));
+            Do(() => core.PageSetFullScreenElement(false));
+            Assert.Equal(completa, estado());
 
             // Closing the window gives back the power flags that the start set.
             Do(() => v.Close());
