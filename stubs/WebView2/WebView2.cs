@@ -43,14 +43,13 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { AdditionalBrowserArguments = additionalBrowserArguments; }
-        public string AdditionalBrowserArguments { get; private set; }
+        // No browser runs here, so its arguments are not kept.
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { }
     }
 
     public class CoreWebView2Environment
     {
         static string _loaderFolder;
-        public CoreWebView2EnvironmentOptions Options { get; private set; }
 
         public static void SetLoaderDllFolderPath(string folderPath) { _loaderFolder = folderPath; }
 
@@ -64,7 +63,7 @@ namespace Microsoft.Web.WebView2.Core
                 if (!string.IsNullOrEmpty(browser) && !Directory.Exists(browser))
                     throw new WebView2RuntimeNotFoundException("Couldn't find a compatible Webview2 Runtime installation to host WebViews.");
                 Directory.CreateDirectory(userDataFolder);
-                return new CoreWebView2Environment { Options = options };
+                return new CoreWebView2Environment();
             });
         }
     }
