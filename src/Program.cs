@@ -18,7 +18,7 @@ namespace EvmeRo
         [STAThread]
         static void Main(string[] args)
         {
-            // Las dll (WebView2) viven comprimidas dentro del .exe; esto las carga al vuelo.
+            // Las dll (WebView2) viven embebidas dentro del .exe; esto las carga al vuelo.
             var cargadas = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
@@ -83,8 +83,8 @@ namespace EvmeRo
 
         public Ventana(string[] args)
         {
-            // Reads arguments in pairs. A trailing "--url" with no value is ignored, and the last
-            // pair wins.
+            // Every "--url" takes the argument after it. A trailing "--url" with no value is ignored,
+            // and the last one wins.
             for (int i = 0; i + 1 < args.Length; i++)
                 if (args[i] == "--url") _url = args[i + 1]; // para probar el launcher en local
 
@@ -116,7 +116,7 @@ namespace EvmeRo
         {
             try
             {
-                // La dll vive en un DLL embebido; WebView2 necesita una ruta real en disco.
+                // La dll vive embebida en el .exe; WebView2 necesita una ruta real en disco.
                 string bin = Path.Combine(_datos, "bin");
                 Directory.CreateDirectory(bin);
                 string dllRuntime = Path.Combine(bin, "WebView2Loader.dll");
@@ -177,8 +177,7 @@ namespace EvmeRo
                 "if(e.key==='F11'||(e.altKey&&e.key==='Enter')){e.preventDefault();e.stopPropagation();" +
                 "window.chrome.webview.postMessage('pantalla');}},true);");
 
-            // Only the exact "pantalla" string toggles. Any other message, or one that is not a
-            // string, does nothing.
+            // Only the exact "pantalla" string toggles. Any other string does nothing.
             core.WebMessageReceived += (s, e) => { if (e.TryGetWebMessageAsString() == "pantalla") PantallaCompleta(!_completa); };
             // Full screen that a page's own element turned on ends when the element leaves. A page
             // leaving its element does not undo F11 or Alt+Enter: only the key toggle or
