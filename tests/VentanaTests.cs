@@ -156,7 +156,7 @@ namespace EvmeRo.Tests
             var v = Open(NewFolder(), "--url", "http://127.0.0.1:" + FreePort() + "/");
             var core = Core(v);
             // Mono under Xvfb reports no maximized state, so the restored window is told by its bounds.
-            Func<object> estado = () => On(() => (object)(v.FormBorderStyle + " " + v.Bounds));
+            Func<string> estado = () => On(() => v.FormBorderStyle + " " + v.Bounds);
             var ventana = estado();
             var completa = "None " + On(() => Screen.FromControl(v).Bounds);
 
