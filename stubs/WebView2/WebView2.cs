@@ -2,7 +2,6 @@
 // fetches pages over HTTP and paints their visible text; it runs no JavaScript, so the public Page*
 // calls play what a page's script does in a real WebView2.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -111,7 +110,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly Control _view;
         readonly SynchronizationContext _ui = SynchronizationContext.Current;
-        readonly List<string> _scripts = new List<string>();
+        int _scripts;
 
         internal CoreWebView2(Control view) { _view = view; }
 
@@ -127,8 +126,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
-            _scripts.Add(javaScript);
-            return Task.FromResult(_scripts.Count.ToString());
+            // No script runs here; the id counts the scripts added.
+            return Task.FromResult((++_scripts).ToString());
         }
 
         public void Navigate(string uri)
